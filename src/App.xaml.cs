@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace Peldevik.Timing;
+
+public partial class App : System.Windows.Application
+{
+}

@@ -1,0 +1,30 @@
+using System.IO;
+using System.Text.Json;
+
+namespace Peldevik.Timing;
+
+public static class SettingsStore
+{
+    private static string DirectoryPath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PELDEVIK", "Timing");
+    private static string FilePath => Path.Combine(DirectoryPath, "settings.json");
+
+    public static AppSettings Load()
+    {
+        try
+        {
+            // A missing file or a JSON "null" both give default settings.
+            return File.Exists(FilePath) ? JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(FilePath)) ?? new AppSettings() : new AppSettings();
+        }
+        catch
+        {
+            return new AppSettings();
+        }
+    }
+
+    public static void Save(AppSettings value)
+    {
+        // Creates the folder on first save; it is a no-op when the folder already exists.
+        Directory.CreateDirectory(DirectoryPath);
+        File.WriteAllText(FilePath, JsonSerializer.Serialize(value, new JsonSerializerOptions { WriteIndented = true }));
+    }
+}
