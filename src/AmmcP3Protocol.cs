@@ -185,7 +185,7 @@ internal static class AmmcP3Protocol
             hits,
             lowBattery ? 3 : 0,
             message.GetRawText(),
-            SequenceId: 1));
+            StopwatchNumber: 1));
     }
 
     private static bool TryReadTransponder(JsonElement value, out string transponder)

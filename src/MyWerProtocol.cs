@@ -159,16 +159,15 @@ public static class MyWerProtocol
         catch (ArgumentOutOfRangeException) { }
         // Numbers are zero-padded to at least six digits, for example 4521 becomes "004521".
         var transponder = ReadUInt32(frame, 13, littleEndian).ToString().PadLeft(6, '0');
-        // The two bytes at offset 21 are passed on as BatteryMilliVolts, with SignalLevel fixed at
-        // 0.
+        // The two bytes at offset 21 are passed on as Hits, with Power fixed at 0.
         var reportedSignal = ReadUInt16(frame, 21, littleEndian);
-        // Only the lowest bit of byte 23 is read; it drives both PacketCount and BatteryCondition.
+        // Only the lowest bit of byte 23 is read; it drives both Battery and BatteryLabel.
         var lowBattery = (frame[23] & 0x01) != 0;
         passing = new Passing(
-            Source: $"MCI330-{frame[2]}", Transponder: transponder, ReceivedAt: timestamp,
-            SignalLevel: 0, BatteryMilliVolts: reportedSignal,
-            PacketCount: lowBattery ? 3 : 0, Status: Convert.ToHexString(frame),
-            BatteryCondition: lowBattery ? "LOW" : "OK", 1);
+            Loop: $"MCI330-{frame[2]}", Transponder: transponder, Timestamp: timestamp,
+            Power: 0, Hits: reportedSignal,
+            Battery: lowBattery ? 3 : 0, Raw: Convert.ToHexString(frame),
+            BatteryLabel: lowBattery ? "LOW" : "OK", 1);
         return true;
     }
 

@@ -15,15 +15,15 @@ public partial class TimingChannelsWindow : Window
         InitializeComponent();
         _settings = settings;
         var language = settings.Language;
-        StopwatchChoices = new[] { new StopwatchChoice(null, Localization.T("timingChannels.noStopwatch", language)) }
-            .Concat(settings.Stopwatches.Select(x => new StopwatchChoice(x.Number, $"{Localization.T("stopwatch.one", language)} {x.Number}")))
+        StopwatchChoices = new[] { new StopwatchChoice(null, Localization.T("Aucun", language)) }
+            .Concat(settings.Stopwatches.Select(x => new StopwatchChoice(x.Number, $"{Localization.T("Chronomètre", language)} {x.Number}")))
             .ToArray();
         RoleChoices = new[]
         {
-            new RoleChoice(TimingChannelRole.Lap, Localization.T("timingChannels.lap", language)),
-            new RoleChoice(TimingChannelRole.PitEntry, Localization.T("timingChannels.pitEntry", language)),
-            new RoleChoice(TimingChannelRole.PitExit, Localization.T("timingChannels.pitExit", language)),
-            new RoleChoice(TimingChannelRole.Auxiliary, Localization.T("timingChannels.auxiliary", language))
+            new RoleChoice(TimingChannelRole.Lap, Localization.T("Tour", language)),
+            new RoleChoice(TimingChannelRole.PitEntry, Localization.T("Entrée stands", language)),
+            new RoleChoice(TimingChannelRole.PitExit, Localization.T("Sortie stands", language)),
+            new RoleChoice(TimingChannelRole.Auxiliary, Localization.T("Auxiliaire", language))
         };
         var source = settings.TimingChannels.Count > 0 ? settings.TimingChannels : DefaultChannels(settings, language);
         Channels = new System.Collections.ObjectModel.ObservableCollection<TimingChannelMapping>(source.Select(Clone));
@@ -57,19 +57,19 @@ public partial class TimingChannelsWindow : Window
 
         var channels = stopwatches.Select(stopwatch => new TimingChannelMapping
         {
-            Name = stopwatches.Count == 1 ? Localization.T("timingChannels.lap", language) : $"{Localization.T("timingChannels.lap", language)} - {Localization.T("stopwatch.one", language)} {stopwatch.Number}",
+            Name = stopwatches.Count == 1 ? Localization.T("Boucle départ / arrivée", language) : $"{Localization.T("Boucle départ / arrivée", language)} - {Localization.T("Chronomètre", language)} {stopwatch.Number}",
             StopwatchNumber = stopwatch.Number,
-            Channel = stopwatch.Connection is ConnectionKind.Lan or ConnectionKind.LanTcp ? "1" : "STA",
+            Channel = stopwatch.Connection is ConnectionKind.MyWerSerial or ConnectionKind.MyWerTcp ? "1" : "STA",
             Role = TimingChannelRole.Lap,
             Enabled = true
         }).ToList();
         channels.AddRange(new[]
         {
-            new TimingChannelMapping { Name = Localization.T("timingChannels.pitEntryConfig", language), Channel = "STA", Role = TimingChannelRole.PitEntry, Enabled = false },
-            new TimingChannelMapping { Name = Localization.T("timingChannels.pitExitConfig", language), Channel = "STA", Role = TimingChannelRole.PitExit, Enabled = false },
-            new TimingChannelMapping { Name = Localization.T("timingChannels.auxiliaryConfig", language), Channel = "STA", Role = TimingChannelRole.Auxiliary, Enabled = false },
-            new TimingChannelMapping { Name = Localization.T("timingChannels.sector1Config", language), Channel = "STA", Role = TimingChannelRole.Lap, Enabled = false },
-            new TimingChannelMapping { Name = Localization.T("timingChannels.sector2Config", language), Channel = "STA", Role = TimingChannelRole.PitEntry, Enabled = false }
+            new TimingChannelMapping { Name = Localization.T("Boucle entrée stands", language), Channel = "STA", Role = TimingChannelRole.PitEntry, Enabled = false },
+            new TimingChannelMapping { Name = Localization.T("Boucle sortie stands", language), Channel = "STA", Role = TimingChannelRole.PitExit, Enabled = false },
+            new TimingChannelMapping { Name = Localization.T("Boucle joker", language), Channel = "STA", Role = TimingChannelRole.Auxiliary, Enabled = false },
+            new TimingChannelMapping { Name = Localization.T("Boucle arrivée secours", language), Channel = "STA", Role = TimingChannelRole.Lap, Enabled = false },
+            new TimingChannelMapping { Name = Localization.T("Boucle entrée stands secours", language), Channel = "STA", Role = TimingChannelRole.PitEntry, Enabled = false }
         });
         return channels;
     }
@@ -112,8 +112,8 @@ public partial class TimingChannelsWindow : Window
         if (Channels.Any(x => x.Enabled && (!x.StopwatchNumber.HasValue || string.IsNullOrWhiteSpace(x.Channel))))
         {
             LocalizedDialog.Show(
-                Localization.T("dialog.validationTitle", language),
-                Localization.T("timingChannels.validation", language),
+                Localization.T("Chaque canal actif doit avoir un chronomètre et un canal.", language),
+                Localization.T("Canaux de chronométrage", language),
                 language,
                 this);
             return;
@@ -125,8 +125,8 @@ public partial class TimingChannelsWindow : Window
             || sectors.GroupBy(x => x.Name.Trim(), StringComparer.OrdinalIgnoreCase).Any(x => x.Count() > 1))
         {
             LocalizedDialog.Show(
-                Localization.T("dialog.validationTitle", language),
-                Localization.T("sectors.validation", language),
+                Localization.T("Chaque secteur actif doit avoir un chronomètre et un canal de début et de fin.", language),
+                Localization.T("Canaux de chronométrage", language),
                 language,
                 this);
             return;
@@ -139,8 +139,8 @@ public partial class TimingChannelsWindow : Window
                     StringComparison.OrdinalIgnoreCase))))
         {
             LocalizedDialog.Show(
-                Localization.T("dialog.validationTitle", language),
-                Localization.T("timingChannels.pitConflict", language),
+                Localization.T("Les canaux d'entrée et de sortie des stands doivent être différents.", language),
+                Localization.T("Canaux de chronométrage", language),
                 language,
                 this);
             return;
