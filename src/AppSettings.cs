@@ -76,6 +76,12 @@ public sealed class PlannedSession
     public int MinimumPitStopMilliseconds { get; set; }
 }
 
+/// <summary>A session kept for the history window.</summary>
+public sealed class ArchivedSession
+{
+    public PlannedSession Session { get; set; } = new();
+}
+
 public sealed class AppSettings
 {
     public VeroSettings Vero { get; set; } = new();
@@ -132,6 +138,7 @@ public sealed class AppSettings
     /// </summary>
     public List<string> KnownCategories { get; set; } = [];
     public List<PlannedSession> PlannedSessions { get; set; } = [];
+    public List<ArchivedSession> ArchivedSessions { get; set; } = [];
     /// <summary>
     /// Eight stopwatch slots are created with numbers 1 to 8, and only slot 1 starts enabled. Other
     /// entries match them by number, not by list index.

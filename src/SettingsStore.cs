@@ -5,7 +5,7 @@ namespace Peldevik.Timing;
 
 public static class SettingsStore
 {
-    private static string DirectoryPath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PELDEVIK", "Timing");
+    internal static string DirectoryPath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PELDEVIK", "Timing");
     private static string FilePath => Path.Combine(DirectoryPath, "settings.json");
 
     public static AppSettings Load()

@@ -1,5 +1,8 @@
 using System.Runtime.CompilerServices;
 
+// The engine and the settings share one data folder: tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Peldevik.Timing.Tests;
 
 internal static class TestEnvironment
