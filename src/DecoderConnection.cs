@@ -1,5 +1,7 @@
+using System.IO;
 using System.IO.Ports;
 using System.Net;
+using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
 using Google.Protobuf;

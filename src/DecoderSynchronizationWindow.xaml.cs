@@ -1,4 +1,6 @@
 using System.Collections.ObjectModel;
+using System.ComponentModel;
+using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Threading;
@@ -50,10 +52,10 @@ public partial class DecoderSynchronizationWindow : Window
     private void BuildRows()
     {
         Rows.Clear();
-        // Only enabled MyWER serial or UDP stopwatches get a row; other decoder kinds cannot be
+        // Only enabled MyWER serial or TCP stopwatches get a row; other decoder kinds cannot be
         // synchronised here.
         foreach (var stopwatch in _settings.Stopwatches.Where(x => x.Enabled &&
-            x.Connection is ConnectionKind.MyWerSerial or ConnectionKind.MyWerUdp).OrderBy(x => x.Number))
+            x.Connection is ConnectionKind.MyWerSerial or ConnectionKind.MyWerTcp).OrderBy(x => x.Number))
         {
             var connected = _manager.Connections.TryGetValue(stopwatch.Number, out var connection) &&
                 connection.IsMyWer;
@@ -361,5 +363,41 @@ public partial class DecoderSynchronizationWindow : Window
 
         _subscriptions.Clear();
         _manualSubscriptions.Clear();
+    }
+}
+
+/// <summary>
+/// One MyWER decoder in the synchronisation grid; the window changes it after showing it, so it
+/// notifies.
+/// </summary>
+public sealed class DecoderSynchronizationRow : INotifyPropertyChanged
+{
+    private string _readerLabel = "";
+    private string _decoderTimeText = "";
+    private double _offsetMilliseconds;
+    private string _offsetText = "";
+    private string _status = "";
+    private Brush _statusBrush = Brushes.Gray;
+    private bool _isSelected;
+    private DateTimeOffset? _lastResponse;
+
+    public event PropertyChangedEventHandler? PropertyChanged;
+
+    public int StopwatchNumber { get; init; }
+    public string Name { get; init; } = "";
+    public string Endpoint { get; init; } = "";
+    public string ReaderLabel { get => _readerLabel; set => Set(ref _readerLabel, value); }
+    public string DecoderTimeText { get => _decoderTimeText; set => Set(ref _decoderTimeText, value); }
+    public double OffsetMilliseconds { get => _offsetMilliseconds; set => Set(ref _offsetMilliseconds, value); }
+    public string OffsetText { get => _offsetText; set => Set(ref _offsetText, value); }
+    public string Status { get => _status; set => Set(ref _status, value); }
+    public Brush StatusBrush { get => _statusBrush; set => Set(ref _statusBrush, value); }
+    public bool IsSelected { get => _isSelected; set => Set(ref _isSelected, value); }
+    public DateTimeOffset? LastResponse { get => _lastResponse; set => Set(ref _lastResponse, value); }
+
+    private void Set<T>(ref T field, T value, [CallerMemberName] string name = "")
+    {
+        field = value;
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
     }
 }

@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using System.Collections.Generic;
+using System.Text;
 
 namespace Peldevik.Timing;
 
@@ -29,6 +30,14 @@ public static class MyWerProtocol
     /// <param name="readerId">The identifier of the reader to which the manual passing command will be sent. The default value is 1.</param>
     /// <returns>A byte array containing the formatted manual passing command for the specified reader.</returns>
     public static byte[] BuildManualPassing(byte readerId = 1) => BuildCommand(0x34, readerId);
+
+    /// <summary>
+    /// Sets the reader's clock to the target date and whole second, in the clock frame's field
+    /// order. Command 0x06 is free: 0x03, 0x05, 0x07, 0x13 and 0x34 are taken (their replies are
+    /// the command plus 0x80).
+    /// </summary>
+    public static byte[] BuildClockSet(DateTime target, byte readerId = 1) => BuildCommand(0x06, readerId,
+        [(byte)(target.Year - 2000), (byte)target.Month, (byte)target.Day, (byte)target.Hour, (byte)target.Minute, (byte)target.Second]);
 
     /// <summary>
     /// Constructs a MyWER command frame from the specified parameters.
@@ -93,6 +102,40 @@ public static class MyWerProtocol
             return true;
         }
         return false;
+    }
+
+    /// <summary>
+    /// Takes one "{…}" frame (WrapEthernet's form) from the TCP text stream. Text outside braces is
+    /// noise and dropped; a frame still missing its closing brace stays for the next read.
+    /// </summary>
+    public static bool TryTakeFrame(StringBuilder buffer, out string frame)
+    {
+        frame = "";
+        var text = buffer.ToString();
+        var end = text.IndexOf('}');
+        while (end >= 0)
+        {
+            var start = text.LastIndexOf('{', end);
+            if (start >= 0)
+            {
+                frame = text[start..(end + 1)];
+                buffer.Remove(0, end + 1);
+                return true;
+            }
+            end = text.IndexOf('}', end + 1);
+        }
+        var partial = text.LastIndexOf('{');
+        buffer.Remove(0, partial < 0 ? text.Length : partial);
+        return false;
+    }
+
+    /// <summary>
+    /// The frame bytes carried as Base64 inside the braces of an Ethernet frame.
+    /// </summary>
+    public static byte[] StripEthernet(string frame)
+    {
+        try { return Convert.FromBase64String(frame.Trim().TrimStart('{').TrimEnd('}')); }
+        catch (FormatException) { throw new FormatException("MyWER Base64 invalide: " + frame); }
     }
 
     /// <summary>

@@ -48,6 +48,19 @@ public class MyWerProtocolTests
     }
 
     [Fact]
+    public void EthernetFramesAreTakenFromTextAndInvalidBase64IsReported()
+    {
+        var frame = MyWerFrames.Clock(At);
+        var text = new System.Text.StringBuilder("x}{bad{" + MyWerProtocol.WrapEthernet(frame) + "}{QU");
+
+        Assert.True(MyWerProtocol.TryTakeFrame(text, out var wrapped));
+        Assert.Equal(frame, MyWerProtocol.StripEthernet(wrapped));
+        Assert.False(MyWerProtocol.TryTakeFrame(text, out _));
+        Assert.Equal("{QU", text.ToString());
+        Assert.StartsWith("MyWER Base64 invalide:", Assert.Throws<FormatException>(() => MyWerProtocol.StripEthernet("{@@}")).Message);
+    }
+
+    [Fact]
     public void ChecksumIsAcceptedInEitherByteOrderOnly()
     {
         Assert.True(MyWerProtocol.TryValidate(MyWerFrames.Passing(1, At), out var littleEndian));
