@@ -74,19 +74,12 @@ public class DecoderTests
         {
             Assert.Empty(await manager.StartAsync([Stopwatch(2, ConnectionKind.Serial, serialPort: pty.Program)]));
 
-            Assert.Equal(DecoderProtocol.Start, Read(decoder, 2));
+            Assert.Equal(DecoderProtocol.Start, PtyPair.Read(decoder, 2));
             decoder.Write(DecoderProtocol.BuildSimulated("77", DateTimeOffset.Now) + "\r\n");
             var passing = await passings.ReadAsync().AsTask().WaitAsync(Wait);
             Assert.Equal(("000077", 2), (passing.Transponder, passing.StopwatchNumber));
-            Assert.Equal(DecoderProtocol.Ack, Read(decoder, 2));
+            Assert.Equal(DecoderProtocol.Ack, PtyPair.Read(decoder, 2));
         }
-    }
-
-    private static byte[] Read(SerialPort port, int count)
-    {
-        var bytes = new byte[count];
-        for (var read = 0; read < count;) read += port.Read(bytes, read, count - read);
-        return bytes;
     }
 
     [Fact]

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO.Ports;
 
 namespace Peldevik.Timing.Tests;
 
@@ -19,6 +20,14 @@ internal sealed class PtyPair : IDisposable
 
     public string Program { get; }
     public string Device { get; }
+
+    /// <summary>Reads exactly count bytes from the test's end.</summary>
+    public static byte[] Read(SerialPort port, int count)
+    {
+        var bytes = new byte[count];
+        for (var read = 0; read < count;) read += port.Read(bytes, read, count - read);
+        return bytes;
+    }
 
     public void Dispose()
     {
