@@ -13,7 +13,7 @@ public sealed class BridgeClient : IAsyncDisposable
 
     public BridgeClient(TimingEngine engine) => _engine = engine;
 
-    public Task StartAsync(string url, string token)
+    public Task StartAsync(string? url, string? token)
     {
         if (string.IsNullOrWhiteSpace(url)) return Task.CompletedTask;
         _cts = new CancellationTokenSource();
@@ -21,7 +21,7 @@ public sealed class BridgeClient : IAsyncDisposable
         return Task.CompletedTask;
     }
 
-    private async Task Loop(string url, string token, CancellationToken ct)
+    private async Task Loop(string url, string? token, CancellationToken ct)
     {
         while (!ct.IsCancellationRequested)
         {
