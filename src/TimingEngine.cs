@@ -119,6 +119,7 @@ public sealed class TimingEngine
     public void Assign(string transponder, string driver, string kart, string category)
     {
         lock (_gate) _identities[transponder] = (driver, kart, category);
+        Changed?.Invoke();
     }
 
     public string GetIdentity(string transponder)
@@ -204,6 +205,7 @@ public sealed class TimingEngine
     public void FreezeClassification()
     {
         lock (_gate) _frozen = Standings();
+        Changed?.Invoke();
     }
 
     public bool ShouldAutoFinish()
