@@ -450,9 +450,9 @@ public sealed class TimingEngine
         var ordered = (mode == ClassificationMode.RaceLaps
             ? rows.OrderByDescending(x => x.Laps.Count).ThenBy(x => x.Laps.LastOrDefault()?.At ?? DateTimeOffset.MaxValue)
             : rows.OrderBy(x => x.Best?.LapMilliseconds ?? long.MaxValue).ThenBy(x => x.Best?.At ?? DateTimeOffset.MaxValue)).ToList();
+        var leader = ordered.FirstOrDefault();
         return ordered.Select((x, index) =>
         {
-            var leader = ordered[0];
             var gap = mode == ClassificationMode.RaceLaps
                 ? x.Laps.Count == 0 ? 0 : Milliseconds(leader.Laps[x.Laps.Count - 1].At, x.Laps[^1].At)
                 : x.Best == null || leader.Best == null ? 0 : x.Best.LapMilliseconds - leader.Best.LapMilliseconds;

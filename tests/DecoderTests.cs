@@ -44,13 +44,12 @@ public class DecoderTests
         using var decoder = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         int localPort;
         using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0))) localPort = ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
-        Listen(out var closedPort).Stop();
         var engine = new TimingEngine(new AppSettings());
         await using var manager = new DecoderManager();
         manager.PassingReceived += engine.ProcessAsync;
 
         var warnings = await manager.StartAsync([
-            Stopwatch(1, ConnectionKind.MyWerTcp, closedPort),
+            Stopwatch(1, ConnectionKind.MyWerTcp, TestEnvironment.FreePort()),
             Stopwatch(3, ConnectionKind.Udp, ((IPEndPoint)decoder.Client.LocalEndPoint!).Port, localPort)]);
 
         Assert.StartsWith("Chronomètre 1:", Assert.Single(warnings));

@@ -30,10 +30,7 @@ public class LicenseTests
     [Fact]
     public async Task AnUnreachableServerFailsTheHeartbeatWithoutUnlocking()
     {
-        using var closed = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        closed.Start();
-        Environment.SetEnvironmentVariable("PELDEVIK_LICENSE_URL", $"http://127.0.0.1:{((System.Net.IPEndPoint)closed.LocalEndpoint).Port}/");
-        closed.Stop();
+        Environment.SetEnvironmentVariable("PELDEVIK_LICENSE_URL", $"http://127.0.0.1:{TestEnvironment.FreePort()}/");
         var license = new LicenseService();
 
         Assert.Equal(new LicenseResult(false, "server_unreachable"), await license.HeartbeatAsync());

@@ -18,15 +18,6 @@ public class OutputTests
 
     private static Passing At(string transponder, DateTimeOffset at) => new("STA", transponder, at, 80, 10, 0, "raw");
 
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
-
     private static async Task<TimingEngine> TimedEngine(string driver)
     {
         var engine = new TimingEngine(new AppSettings { TrackName = "Circuit" });
@@ -49,7 +40,7 @@ public class OutputTests
         planned.Starters.Add(new KartEntry { KartNumber = "8", Transponder = "99", Selected = false });
         settings.PlannedSessions.Add(planned);
         var engine = new TimingEngine(settings);
-        var port = FreePort();
+        var port = TestEnvironment.FreePort();
         await using var web = new LocalWebServer(engine);
         await web.StartAsync(port);
         using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}/") };
@@ -126,7 +117,7 @@ public class OutputTests
     public async Task BroadcastSendsEachClientASnapshotLine()
     {
         var engine = await TimedEngine("Broadcast Driver");
-        var port = FreePort();
+        var port = TestEnvironment.FreePort();
         await using var broadcast = new EliteBroadcastServer(engine);
         await broadcast.StartAsync(port);
         using var client = new TcpClient();
