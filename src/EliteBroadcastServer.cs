@@ -64,7 +64,7 @@ public sealed class EliteBroadcastServer : IAsyncDisposable
                 await Task.Delay(1000, ct);
             }
         }
-        catch (OperationCanceledException) { }
+        catch (Exception) when (ct.IsCancellationRequested) { }
     }
 
     public async ValueTask DisposeAsync()

@@ -7,6 +7,7 @@ namespace QuestPDF.Drawing;
 public static class FontManager
 {
     private static readonly Dictionary<string, Dictionary<bool, byte[]>> Faces = new(StringComparer.OrdinalIgnoreCase);
+    private static readonly Dictionary<string, HashSet<int>> Characters = new(StringComparer.OrdinalIgnoreCase);
 
     static FontManager() => GlobalFontSettings.FontResolver = new Resolver();
 
@@ -21,6 +22,7 @@ public static class FontManager
         {
             if (!Faces.TryGetValue(family, out var faces)) Faces[family] = faces = [];
             faces[bold] = font;
+            if (!Characters.ContainsKey(family)) Characters[family] = ReadCharacters(font);
         }
     }
 
@@ -30,6 +32,13 @@ public static class FontManager
         lock (Faces)
             return families.FirstOrDefault(Faces.ContainsKey)
                 ?? throw new InvalidOperationException("None of the font families is registered: " + string.Join(", ", families));
+    }
+
+    /// <summary>The first family of the list whose font has the character; else the first registered family.</summary>
+    internal static string Family(IEnumerable<string> families, int character)
+    {
+        lock (Faces)
+            return families.FirstOrDefault(x => Characters.TryGetValue(x, out var map) && map.Contains(character)) ?? Family(families);
     }
 
     /// <summary>Family (name ID 1) and whether the subfamily (name ID 2) is bold, from the Windows entries of the name table.</summary>
@@ -54,6 +63,36 @@ public static class FontManager
             if (family != null) return (family, subfamily?.Contains("Bold", StringComparison.OrdinalIgnoreCase) == true);
         }
         throw new InvalidDataException("The font has no family name.");
+    }
+
+    /// <summary>The characters the Windows subtable of the cmap table maps to a glyph (format 12, else format 4).</summary>
+    private static HashSet<int> ReadCharacters(byte[] font)
+    {
+        int U16(int at) => font[at] << 8 | font[at + 1];
+        int U32(int at) => U16(at) << 16 | U16(at + 2);
+        var cmap = Enumerable.Range(0, U16(4)).Select(x => 12 + 16 * x).Where(x => Encoding.ASCII.GetString(font, x, 4) == "cmap").Select(x => U32(x + 8)).First();
+        var subtables = Enumerable.Range(0, U16(cmap + 2)).Select(x => cmap + 4 + 8 * x).Where(x => U16(x) == 3).Select(x => cmap + U32(x + 4)).ToList();
+        var characters = new HashSet<int>();
+        if (subtables.FirstOrDefault(x => U16(x) == 12) is var groups and > 0)
+        {
+            for (var group = groups + 16; group < groups + 16 + 12 * U32(groups + 12); group += 12)
+                for (var character = U32(group); character <= U32(group + 4); character++) characters.Add(character);
+        }
+        else if (subtables.FirstOrDefault(x => U16(x) == 4) is var segments and > 0)
+        {
+            var count = U16(segments + 6) / 2;
+            for (var segment = 0; segment < count; segment++)
+            {
+                int end = U16(segments + 14 + 2 * segment), start = U16(segments + 16 + 2 * count + 2 * segment);
+                int delta = U16(segments + 16 + 4 * count + 2 * segment), rangeAt = segments + 16 + 6 * count + 2 * segment;
+                for (var character = start; character <= end && character < 0xFFFF; character++)
+                {
+                    var glyph = U16(rangeAt) == 0 ? character : U16(rangeAt + U16(rangeAt) + 2 * (character - start));
+                    if (glyph != 0 && ((glyph + delta) & 0xFFFF) != 0) characters.Add(character);
+                }
+            }
+        }
+        return characters;
     }
 
     private sealed class Resolver : IFontResolver

@@ -4,8 +4,10 @@
 // with header, content and footer; columns stack; rows and table columns share the width by their
 // relative sizes; table header then rows, the header starting again on each page the rows continue
 // on; text with its size, colour and weight, wrapped at spaces; backgrounds and borders; the page
-// counter. Everything is drawn left to right, with the first registered family of the style's list.
+// counter. Each character is drawn with the first family of the style's list whose font has it
+// (else the first registered family), and everything left to right, without shaping.
 using PdfSharp.Drawing;
+using PdfSharp.Pdf;
 using QuestPDF.Drawing;
 using QuestPDF.Fluent;
 using QuestPDF.Infrastructure;
@@ -15,16 +17,16 @@ namespace QuestPDF.Elements;
 /// <summary>Where drawing goes (a page, or a measuring context), the page's text style and the page counter.</summary>
 internal sealed class Context(XGraphics graphics, TextStyle style, int pageNumber = 0, int totalPages = 0)
 {
-    private readonly Dictionary<TextStyle, XFont> _fonts = [];
+    private readonly Dictionary<(TextStyle, string), XFont> _fonts = [];
     public XGraphics Graphics { get; } = graphics;
     public TextStyle Style { get; } = style;
     public int PageNumber { get; } = pageNumber;
     public int TotalPages { get; } = totalPages;
 
-    public XFont Font(TextStyle style)
+    public XFont Font(TextStyle style, string family)
     {
-        if (!_fonts.TryGetValue(style, out var font))
-            _fonts[style] = font = new XFont(FontManager.Family(style.Families), style.Size, style.Bold ? XFontStyleEx.Bold : XFontStyleEx.Regular);
+        if (!_fonts.TryGetValue((style, family), out var font))
+            _fonts[(style, family)] = font = new XFont(family, style.Size, style.Bold ? XFontStyleEx.Bold : XFontStyleEx.Regular, new XPdfFontOptions(PdfFontEncoding.Unicode, PdfFontEmbedding.EmbedCompleteFontFile));
         return font;
     }
 
@@ -264,21 +266,34 @@ internal sealed class TextElement : Element
         foreach (var span in _spans)
         {
             var style = span.Style(context.Style);
-            var font = context.Font(style);
             foreach (var word in System.Text.RegularExpressions.Regex.Split(span.Text(context), "(?<= )").Where(x => x.Length > 0))
             {
-                var wordWidth = context.Graphics.MeasureString(word, font).Width;
+                var runs = Runs(context, style, word);
+                var wordWidth = runs.Sum(x => x.Width);
                 if (words.Count > 0 && lineWidth + wordWidth > width)
                 {
                     lines.Add((words, lineWidth, lineHeight));
                     (words, lineWidth, lineHeight) = ([], 0, 0);
                 }
-                words.Add((word, font, style.Color, wordWidth));
+                words.AddRange(runs.Select(x => (x.Text, x.Font, style.Color, x.Width)));
                 lineWidth += wordWidth;
-                lineHeight = Math.Max(lineHeight, font.GetHeight());
+                lineHeight = Math.Max(lineHeight, runs.Max(x => x.Font.GetHeight()));
             }
         }
         if (words.Count > 0) lines.Add((words, lineWidth, lineHeight));
         return lines;
+    }
+
+    /// <summary>The word cut where the family drawing its characters changes, each piece measured with its own font.</summary>
+    private static List<(string Text, XFont Font, double Width)> Runs(Context context, TextStyle style, string word)
+    {
+        var runs = new List<(string Text, XFont Font)>();
+        foreach (var character in word.EnumerateRunes())
+        {
+            var font = context.Font(style, FontManager.Family(style.Families, character.Value));
+            if (runs.Count > 0 && runs[^1].Font == font) runs[^1] = (runs[^1].Text + character, font);
+            else runs.Add((character.ToString(), font));
+        }
+        return runs.Select(x => (x.Text, x.Font, context.Graphics.MeasureString(x.Text, x.Font).Width)).ToList();
     }
 }
