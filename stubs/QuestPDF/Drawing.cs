@@ -1,4 +1,4 @@
-// Stand-in for QuestPDF (see Layout.cs): font registration, handed on to PDFsharp's font resolver.
+// Stand-in for QuestPDF (see Layout.cs): font registration, handed on to PDFsharp's font resolver, and each font's character map.
 using System.Text;
 using PdfSharp.Fonts;
 

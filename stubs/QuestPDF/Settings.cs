@@ -10,6 +10,6 @@ public static class Settings
     public static bool UseSystemFonts { get; set; }
     /// <summary>Kept for the caller; a style none of whose families is registered always throws here.</summary>
     public static bool ThrowOnMissingFontFamilies { get; set; }
-    /// <summary>Kept for the caller; this stand-in does not check glyphs.</summary>
+    /// <summary>Kept for the caller; a character no listed family has is drawn with the first registered family, not refused.</summary>
     public static bool ThrowOnMissingTextGlyphs { get; set; }
 }
