@@ -264,7 +264,7 @@ public sealed class DecoderConnection : IAsyncDisposable
                 StatusChanged?.Invoke("AMMC chargé ; port série MYLAPS TranX3 ouvert et en attente de messages P3.");
                 return;
             }
-            var request=_activeConnection==ConnectionKind.MyWerSerial?MyWerProtocol.BuildClockRequest(_myWerReaderId):DecoderProtocol.Status; _serial.Write(request,0,request.Length); return; }
+            var request=_activeConnection==ConnectionKind.MyWerSerial?MyWerProtocol.BuildClockRequest(_myWerReaderId):DecoderProtocol.Status; await _writeLock.WaitAsync(); try { _serial.Write(request,0,request.Length); } finally { _writeLock.Release(); } return; }
         if(_tcpStream!=null) {
             if (_activeConnection == ConnectionKind.MylapsP3Tcp)
             {
@@ -275,7 +275,7 @@ public sealed class DecoderConnection : IAsyncDisposable
                 return;
             }
             var request = Encoding.ASCII.GetBytes(MyWerProtocol.WrapEthernet(MyWerProtocol.BuildClockRequest(_myWerReaderId)));
-            await _tcpStream.WriteAsync(request); return; }
+            await _writeLock.WaitAsync(); try { await _tcpStream.WriteAsync(request); } finally { _writeLock.Release(); } return; }
         if(_udp!=null) { await _udp.SendAsync(DecoderProtocol.Status); return; }
         throw new InvalidOperationException("Aucun chronomètre connecté.");
     }

@@ -74,18 +74,23 @@ public sealed class DecoderManager : IAsyncDisposable
         // connections shut down.
         var connections = _connections.Values.ToList();
         _connections.Clear();
+        var errors = new List<Exception>();
         foreach (var connection in connections)
         {
             try
             {
                 await connection.StopAsync();
             }
+            catch (Exception ex) { errors.Add(ex); }
             finally
             {
-                // Disposal runs even if StopAsync throws.
-                await connection.DisposeAsync();
+                // Disposal runs even if StopAsync throws, and one failure does not keep the
+                // other connections open: the failures are thrown once all are stopped.
+                try { await connection.DisposeAsync(); }
+                catch (Exception ex) { errors.Add(ex); }
             }
         }
+        if (errors.Count > 0) throw new AggregateException(errors);
     }
 
     private static AppSettings ToConnectionSettings(StopwatchSettings stopwatch) => new()

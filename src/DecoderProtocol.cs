@@ -45,10 +45,15 @@ public static partial class DecoderProtocol
         // offset.
         var timestamp = new DateTimeOffset(receivedAt.Date + decoderTime, receivedAt.Offset);
         // A time more than 12 h ahead of receipt is taken to be from the previous day, e.g. 23:59
-        // received at 00:01 moves back one day.
+        // received at 00:01 moves back one day; one more than 12 h behind is from the next day,
+        // e.g. 00:00:01 received at 23:59:59 moves forward one day.
         if (timestamp - receivedAt > TimeSpan.FromHours(12))
         {
             timestamp = timestamp.AddDays(-1);
+        }
+        else if (receivedAt - timestamp > TimeSpan.FromHours(12))
+        {
+            timestamp = timestamp.AddDays(1);
         }
 
         passing = new Passing(
@@ -79,7 +84,7 @@ public static partial class DecoderProtocol
         var short8 = transponder.PadLeft(6, '0')[^6..];
         // Same layout the parser expects, with fixed power 80, hits 12 and battery 0, so the
         // computed sum matches TryParse.
-        var payload = $"STA {short8} {at:HH:mm}'{at:ss}\"{at.Millisecond:000} 80 12 0 ";
+        var payload = $"STA {short8} {at:HH':'mm}'{at:ss}\"{at.Millisecond:000} 80 12 0 ";
         var sum = payload.Sum(c => (int)c);
         return $"<{payload}{sum:0000}>";
     }

@@ -22,9 +22,9 @@ public partial class DecoderSynchronizationWindow : Window
     private readonly Dictionary<int, (DecoderConnection Connection, Action<Passing, DateTimeOffset> Handler)> _manualSubscriptions = new();
     /// <summary>
     /// One pending waiter per stopwatch, used only while Synchronize_Click waits for the
-    /// manual-test passing.
+    /// manual-test passing. Concurrent, as the passing is looked up on the receive thread.
     /// </summary>
-    private readonly Dictionary<int, TaskCompletionSource<(Passing Passing, DateTimeOffset ReceivedAt)>> _manualWaiters = new();
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<int, TaskCompletionSource<(Passing Passing, DateTimeOffset ReceivedAt)>> _manualWaiters = new();
     /// <summary>
     /// Poll send time per stopwatch, used to take the round-trip midpoint when the clock reply
     /// arrives.

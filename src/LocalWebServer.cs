@@ -28,7 +28,7 @@ public sealed class LocalWebServer:IAsyncDisposable
    {
     case "start":
      foreach(var k in s.Starters.Where(x=>x.Selected&&!string.IsNullOrWhiteSpace(x.Transponder)))_engine.Assign(new string(k.Transponder.Where(char.IsDigit).ToArray()).PadLeft(6,'0'),k.DriverName,k.KartNumber,k.Category);
-     _engine.StartSession(s.Name,s.FinishMode,TimeSpan.FromSeconds(s.DurationSeconds),s.TargetLaps,s.ExtraLaps,s.Id,s.ClassificationMode,s.Starters.Where(x=>x.Selected).Select(x=>new string(x.Transponder.Where(char.IsDigit).ToArray()).PadLeft(6,'0')),s.MinimumLapMilliseconds,s.RequiredPitStops,s.MinimumPitStopMilliseconds);_engine.SetFlag(RaceFlag.Green);break;
+     _engine.StartSession(s.Name,s.FinishMode,TimeSpan.FromSeconds(s.DurationSeconds),s.TargetLaps,s.ExtraLaps,s.Id,s.ClassificationMode,s.Starters.Where(x=>x.Selected&&!string.IsNullOrWhiteSpace(x.Transponder)).Select(x=>new string(x.Transponder.Where(char.IsDigit).ToArray()).PadLeft(6,'0')),s.MinimumLapMilliseconds,s.RequiredPitStops,s.MinimumPitStopMilliseconds);_engine.SetFlag(RaceFlag.Green);break;
     case "stop":_engine.SetFlag(RaceFlag.Red);_engine.EndSession();break;
     case "reset":_engine.ResetSession(s.Id);break;
     default:return Results.BadRequest(new{ok=false,error="invalid_action"});

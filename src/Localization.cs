@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Markup;
 using System.Text.Json;
 namespace Peldevik.Timing;
@@ -149,9 +150,10 @@ internal static class Localization
  /// <summary>
  /// One node can be reached twice, once as an item of an ItemsControl and once as a logical child.
  /// Translating twice must leave the text unchanged. That holds as long as no translated value is
- /// itself another French key.
+ /// itself another French key. A data-bound title, text, header, content or tooltip is left to
+ /// its binding, since setting it would replace the binding.
  /// </summary>
- private static void Translate(DependencyObject node,string lang){if(node is Window w)w.Title=T(w.Title,lang);if(node is TextBlock tb&&!tb.Text.StartsWith('{'))tb.Text=T(tb.Text,lang);if(node is HeaderedContentControl hc&&hc.Header is string header)hc.Header=T(header,lang);if(node is HeaderedItemsControl hi&&hi.Header is string itemsHeader)hi.Header=T(itemsHeader,lang);if(node is ContentControl cc&&cc.Content is string content)cc.Content=T(content,lang);if(node is FrameworkElement fe&&fe.ToolTip is string tip)fe.ToolTip=T(tip,lang);if(node is ItemsControl items)foreach(var item in items.Items.OfType<DependencyObject>())Translate(item,lang);foreach(var child in LogicalTreeHelper.GetChildren(node).OfType<DependencyObject>())Translate(child,lang);}
+ private static void Translate(DependencyObject node,string lang){if(node is Window w&&!BindingOperations.IsDataBound(w,Window.TitleProperty))w.Title=T(w.Title,lang);if(node is TextBlock tb&&!tb.Text.StartsWith('{')&&!BindingOperations.IsDataBound(tb,TextBlock.TextProperty))tb.Text=T(tb.Text,lang);if(node is HeaderedContentControl hc&&hc.Header is string header&&!BindingOperations.IsDataBound(hc,HeaderedContentControl.HeaderProperty))hc.Header=T(header,lang);if(node is HeaderedItemsControl hi&&hi.Header is string itemsHeader&&!BindingOperations.IsDataBound(hi,HeaderedItemsControl.HeaderProperty))hi.Header=T(itemsHeader,lang);if(node is ContentControl cc&&cc.Content is string content&&!BindingOperations.IsDataBound(cc,ContentControl.ContentProperty))cc.Content=T(content,lang);if(node is FrameworkElement fe&&fe.ToolTip is string tip&&!BindingOperations.IsDataBound(fe,FrameworkElement.ToolTipProperty))fe.ToolTip=T(tip,lang);if(node is ItemsControl items)foreach(var item in items.Items.OfType<DependencyObject>())Translate(item,lang);foreach(var child in LogicalTreeHelper.GetChildren(node).OfType<DependencyObject>())Translate(child,lang);}
  /// <summary>
  /// The walk is depth-first and returns the root itself when it matches. It is lazy, so each step
  /// runs only while the caller keeps enumerating. It follows logical children only, which is why

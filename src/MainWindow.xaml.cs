@@ -441,6 +441,8 @@ public partial class MainWindow : Window
             AddTextColumn(LiveGrid, Localization.T("Arrêts", _settings.Language), "PitStops", .65, 55, centered: true);
             AddTextColumn(LiveGrid, Localization.T("Temps stands", _settings.Language), "PitTime", 1, 90, centered: true);
         }
+        // The columns exist only from here on, so the saved widths are applied to each new set.
+        ApplyLiveColumnWidths();
     }
 
     private void AddTextColumn(DataGrid grid, string header, string path, double starWidth, double minWidth, bool centered = false)
@@ -1166,18 +1168,22 @@ public partial class MainWindow : Window
     private static int ParseMinimumLap(string text) => ParseDurationMilliseconds(text, 30_000);
     private static int ParseDurationMilliseconds(string text, int fallback)
     {
-        // The strict mm:ss.fff form is tried first, for example "01:23.456" gives 83456 ms.
+        // The strict mm:ss.fff form is tried first, for example "01:23.456" gives 83456 ms, then
+        // m:ss without a fraction, where "1:30" gives 90000 ms.
         // Otherwise general invariant TimeSpan parsing is used, where "0:1:30" gives 90000.
         // Unparseable text returns the fallback, and negative durations are clamped to 0.
-        if (!TimeSpan.TryParseExact(text.Trim(), @"mm\:ss\.fff", System.Globalization.CultureInfo.InvariantCulture, out var value)
+        if (!TimeSpan.TryParseExact(text.Trim(), [@"mm\:ss\.fff", @"m\:ss"], System.Globalization.CultureInfo.InvariantCulture, out var value)
             && !TimeSpan.TryParse(text.Trim(), System.Globalization.CultureInfo.InvariantCulture, out value)) return fallback;
         return Math.Max(0, (int)value.TotalMilliseconds);
     }
     /// <summary>
-    /// Zero-padded minutes, for example 83456 ms becomes "01:23.456" and 30000 becomes "00:30.000".
+    /// Zero-padded minutes, for example 83456 ms becomes "01:23.456" and 30000 becomes "00:30.000";
+    /// from one hour on, hours lead, so 4500000 becomes "1:15:00.000".
     /// ParseDurationMilliseconds reads this format back.
     /// </summary>
-    private static string FormatMinimumLap(int milliseconds) => $"{milliseconds / 60000:00}:{milliseconds / 1000 % 60:00}.{milliseconds % 1000:000}";
+    private static string FormatMinimumLap(int milliseconds) => milliseconds >= 3_600_000
+        ? $"{milliseconds / 3_600_000}:{milliseconds / 60000 % 60:00}:{milliseconds / 1000 % 60:00}.{milliseconds % 1000:000}"
+        : $"{milliseconds / 60000:00}:{milliseconds / 1000 % 60:00}.{milliseconds % 1000:000}";
     private static string Digits(string text) => new(text.Where(char.IsDigit).ToArray());
     /// <summary>
     /// Unpadded minutes, for example 61234 ms becomes "1:01.234" and 754321 becomes "12:34.321".

@@ -51,10 +51,10 @@ public static class MyWerProtocol
         parameters.CopyTo(frame.AsSpan(3));
         uint checksum = 0;
         // The sum covers the header and parameters only. For command 0x05 to reader 1 the sum is
-        // 6, so the stored value is 3.
+        // 6, and 6 is stored.
         for (var i = 0; i < 3 + parameters.Length; i++) checksum += frame[i];
-        // The outgoing checksum is written as half the byte sum, always little-endian.
-        BinaryPrimitives.WriteUInt32LittleEndian(frame.AsSpan(3 + parameters.Length, 4), checksum / 2);
+        // The outgoing checksum is the plain byte sum, as TryValidate expects, always little-endian.
+        BinaryPrimitives.WriteUInt32LittleEndian(frame.AsSpan(3 + parameters.Length, 4), checksum);
         frame[^2] = 0x0D; frame[^1] = 0x0A;
         return frame;
     }
@@ -202,13 +202,13 @@ public static class MyWerProtocol
         catch (ArgumentOutOfRangeException) { }
         // Numbers are zero-padded to at least six digits, for example 4521 becomes "004521".
         var transponder = ReadUInt32(frame, 13, littleEndian).ToString().PadLeft(6, '0');
-        // The two bytes at offset 21 are passed on as Hits, with Power fixed at 0.
+        // The two bytes at offset 21 are the signal level, passed on as Power, with Hits fixed at 0.
         var reportedSignal = ReadUInt16(frame, 21, littleEndian);
         // Only the lowest bit of byte 23 is read; it drives both Battery and BatteryLabel.
         var lowBattery = (frame[23] & 0x01) != 0;
         passing = new Passing(
             Loop: $"MCI330-{frame[2]}", Transponder: transponder, Timestamp: timestamp,
-            Power: 0, Hits: reportedSignal,
+            Power: reportedSignal, Hits: 0,
             Battery: lowBattery ? 3 : 0, Raw: Convert.ToHexString(frame),
             BatteryLabel: lowBattery ? "LOW" : "OK", 1);
         return true;

@@ -177,14 +177,14 @@ public static class ResultPdfExporter
 
     private static void ComposeStandingsTable(IContainer container, IReadOnlyList<(Standing standing, int position)> rows, long referenceBest, IReadOnlyList<string> sectors, int requiredPitStops, bool includePitStops, string language, CultureInfo culture)
     {
-        // Nine fixed columns (position, kart, category, driver, laps, last lap, best lap, gap, and
-        // the one after it), one per sector, and two more for pit stops. These counts must match
-        // the definitions and the header and body cells below, or cells shift into the wrong
+        // Eight fixed columns (position, kart, category, driver, laps, last lap, best lap and
+        // gap), one per sector, and two more for pit stops. These counts must match the
+        // definitions and the header and body cells below, or cells shift into the wrong
         // columns.
-        var columnCount = 9 + sectors.Count + (includePitStops ? 2 : 0);
+        var columnCount = 8 + sectors.Count + (includePitStops ? 2 : 0);
         // Font shrinks by 0.28pt for each column past ten and is kept between 5.6 and 8.2. With
-        // three sectors and pit stops there are 14 columns, giving 8.2 - 4 × 0.28 = 7.08pt; with
-        // no sectors and no pit stops there are 9 columns, giving 8.2.
+        // three sectors and pit stops there are 13 columns, giving 8.2 - 3 × 0.28 = 7.36pt; with
+        // no sectors and no pit stops there are 8 columns, giving 8.2.
         var fontSize = Math.Clamp(8.2f - Math.Max(0, columnCount - 10) * 0.28f, 5.6f, 8.2f);
         container.Table(table =>
         {
@@ -239,7 +239,7 @@ public static class ResultPdfExporter
         var ordered = laps.OrderBy(x => x.At).ToList();
         // Holds each kart's fastest positive lap. Karts are matched case-insensitively, so "k7"
         // and "K7" share one best.
-        var bestByKart = laps.Where(x => x.LapMilliseconds > 0).GroupBy(x => x.Kart).ToDictionary(x => x.Key, x => x.Min(y => y.LapMilliseconds), StringComparer.OrdinalIgnoreCase);
+        var bestByKart = laps.Where(x => x.LapMilliseconds > 0).GroupBy(x => x.Kart, StringComparer.OrdinalIgnoreCase).ToDictionary(x => x.Key, x => x.Min(y => y.LapMilliseconds), StringComparer.OrdinalIgnoreCase);
         var columnCount = 4 + sectors.Count;
         // Same scaling as the standings table with its own limits. Four fixed columns plus two
         // sectors gives 6 columns, under the threshold of 7, so 8.5pt is used; with five sectors

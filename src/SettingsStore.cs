@@ -17,6 +17,9 @@ public static class SettingsStore
         }
         catch
         {
+            // A file that does not read is kept as settings.json.bak, so the next save does not
+            // lose the archived sessions and settings it holds.
+            if (File.Exists(FilePath)) File.Copy(FilePath, FilePath + ".bak", true);
             return new AppSettings();
         }
     }

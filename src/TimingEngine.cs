@@ -506,6 +506,8 @@ public sealed class TimingEngine
         }
         catch
         {
+            // A file that does not read is kept as timing.json.bak before the next save replaces it.
+            if (File.Exists(DataPath)) File.Copy(DataPath, DataPath + ".bak", true);
             return new TimingData();
         }
     }

@@ -63,9 +63,10 @@ public partial class TvSettingsWindow : Window
         var directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PELDEVIK", "Timing", "TV");
         Directory.CreateDirectory(directory);
         // Every chosen logo overwrites one file named logo plus its extension, so switching from
-        // .png to .jpg leaves the old file behind while the path points at the new one.
+        // .png to .jpg leaves the old file behind while the path points at the new one. The logo
+        // already in place is not copied onto itself.
         var destination = Path.Combine(directory, "logo" + Path.GetExtension(dialog.FileName).ToLowerInvariant());
-        File.Copy(dialog.FileName, destination, true);
+        if (!string.Equals(Path.GetFullPath(dialog.FileName), destination, StringComparison.OrdinalIgnoreCase)) File.Copy(dialog.FileName, destination, true);
         LogoPathBox.Text = destination;
     }
 

@@ -84,8 +84,10 @@ public sealed class VeroConnection : IAsyncDisposable
                         }
                         if (accepted) break;
                     }
-                    // A missing acknowledgement ends the worker: the status reports the message
-                    // and the port closes, so later frames are not sent.
+                    // Stopping while waiting ends the worker quietly. A missing acknowledgement
+                    // ends it too: the status reports the message and the port closes, so later
+                    // frames are not sent.
+                    _stop.Token.ThrowIfCancellationRequested();
                     if (!accepted) throw new IOException("VERO : aucune réponse de l’émetteur. Vérifiez la connexion puis reconnectez-le dans les paramètres.");
                     StatusChanged?.Invoke("VERO : émetteur connecté · accusé de réception reçu");
                 }

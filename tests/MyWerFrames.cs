@@ -5,13 +5,13 @@ namespace Peldevik.Timing.Tests;
 /// <summary>Builds MyWER frames as a reader sends them: the checksum is the plain byte sum.</summary>
 internal static class MyWerFrames
 {
-    public static byte[] Passing(uint transponder, DateTime at, byte readerId = 1, ushort hits = 7, bool lowBattery = false, bool littleEndian = true)
+    public static byte[] Passing(uint transponder, DateTime at, byte readerId = 1, ushort signal = 7, bool lowBattery = false, bool littleEndian = true)
     {
         var frame = Dated(0x50, 32, readerId, at);
         Put32(frame, 13, transponder, littleEndian);
         Put32(frame, 17, (uint)at.Millisecond, littleEndian);
-        if (littleEndian) BinaryPrimitives.WriteUInt16LittleEndian(frame.AsSpan(21), hits);
-        else BinaryPrimitives.WriteUInt16BigEndian(frame.AsSpan(21), hits);
+        if (littleEndian) BinaryPrimitives.WriteUInt16LittleEndian(frame.AsSpan(21), signal);
+        else BinaryPrimitives.WriteUInt16BigEndian(frame.AsSpan(21), signal);
         frame[23] = (byte)(lowBattery ? 1 : 0);
         return Sealed(frame, littleEndian);
     }

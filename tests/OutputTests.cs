@@ -161,5 +161,10 @@ public class OutputTests
         await engine.ProcessAsync(At("000031", t0.AddSeconds(40)));
         PtyPair.Read(transmitter, 29);
         Assert.StartsWith("VERO : aucune réponse de l’émetteur.", await statuses.Reader.ReadAsync().AsTask().WaitAsync(Wait));
+
+        var stopping = new VeroConnection(vero);
+        stopping.Enqueue(sent, () => true);
+        PtyPair.Read(transmitter, 29);
+        await stopping.DisposeAsync().AsTask().WaitAsync(Wait);
     }
 }

@@ -74,12 +74,21 @@ public class MyWerProtocolTests
     }
 
     [Fact]
-    public void PassingFrameGivesReaderLoopPaddedTransponderAndBattery()
+    public void CommandsCarryThePlainByteSumOfHeaderAndParameters()
     {
-        var frame = MyWerFrames.Passing(4521, At, readerId: 2, hits: 9, lowBattery: true, littleEndian: false);
+        var clockSet = MyWerProtocol.BuildClockSet(At, readerId: 2);
+
+        Assert.Equal(6u, System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(MyWerProtocol.BuildClockRequest().AsSpan(3)));
+        Assert.Equal((uint)clockSet[..9].Sum(x => x), System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(clockSet.AsSpan(9)));
+    }
+
+    [Fact]
+    public void PassingFrameGivesReaderLoopPaddedTransponderSignalAndBattery()
+    {
+        var frame = MyWerFrames.Passing(4521, At, readerId: 2, signal: 9, lowBattery: true, littleEndian: false);
 
         Assert.True(MyWerProtocol.TryParsePassing(frame, DateTimeOffset.Now, out var passing));
-        Assert.Equal(new Passing("MCI330-2", "004521", new DateTimeOffset(At), 0, 9, 3, Convert.ToHexString(frame), "LOW"), passing);
+        Assert.Equal(new Passing("MCI330-2", "004521", new DateTimeOffset(At), 9, 0, 3, Convert.ToHexString(frame), "LOW"), passing);
         Assert.False(MyWerProtocol.TryParsePassing(MyWerFrames.Clock(At), DateTimeOffset.Now, out _));
     }
 

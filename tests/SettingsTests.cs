@@ -18,7 +18,7 @@ public class SettingsTests
     }
 
     [Fact]
-    public void SettingsSurviveSaveAndLoad()
+    public void SettingsSurviveSaveAndLoadAndACorruptFileIsKept()
     {
         var settings = new AppSettings { TrackName = "Circuit test", Language = "it" };
         settings.Park.Add(new KartEntry { KartNumber = "7", Transponder = "004521" });
@@ -30,6 +30,12 @@ public class SettingsTests
         Assert.Equal(("Circuit test", "it", "004521"), (loaded.TrackName, loaded.Language, loaded.Park.Single().Transponder));
         Assert.Equal((2, TimingChannelRole.PitExit, "B02"), (loaded.TimingChannels[0].StopwatchNumber, loaded.TimingChannels[0].Role, loaded.TimingChannels[0].Channel));
         Assert.Equal(8, loaded.Stopwatches.Count);
+
+        var path = Path.Combine(SettingsStore.DirectoryPath, "settings.json");
+        File.WriteAllText(path, "{ \"TrackName\": ");
+        Assert.Empty(SettingsStore.Load().Park);
+        SettingsStore.Save(new AppSettings());
+        Assert.Equal("{ \"TrackName\": ", File.ReadAllText(path + ".bak"));
     }
 
     [Fact]
