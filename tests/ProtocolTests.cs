@@ -1,3 +1,5 @@
+using System.Buffers.Binary;
+
 namespace Peldevik.Timing.Tests;
 
 public class DecoderProtocolTests
@@ -78,8 +80,8 @@ public class MyWerProtocolTests
     {
         var clockSet = MyWerProtocol.BuildClockSet(At, readerId: 2);
 
-        Assert.Equal(6u, System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(MyWerProtocol.BuildClockRequest().AsSpan(3)));
-        Assert.Equal((uint)clockSet[..9].Sum(x => x), System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(clockSet.AsSpan(9)));
+        Assert.Equal(6u, BinaryPrimitives.ReadUInt32LittleEndian(MyWerProtocol.BuildClockRequest().AsSpan(3)));
+        Assert.Equal((uint)clockSet[..9].Sum(x => x), BinaryPrimitives.ReadUInt32LittleEndian(clockSet.AsSpan(9)));
     }
 
     [Fact]
