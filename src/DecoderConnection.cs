@@ -235,8 +235,8 @@ public sealed class DecoderConnection : IAsyncDisposable
                     {
                         var time=raw.Time?.Utc?.ToDateTimeOffset() ?? DateTimeOffset.UtcNow;
                         var battery = raw.Transponder.DataCase == RaceResult.Ubidium.Transponder.DataOneofCase.Active ? checked((int)raw.Transponder.Active.Battery) : 0;
-                        var peldevik=new Passing("STA",raw.Transponder.Id,time,raw.Rssi,checked((int)raw.Hits),battery,raw.ToString());
-                        if(PassingReceived!=null) await PassingReceived(peldevik);
+                        var passing=new Passing("STA",raw.Transponder.Id,time,raw.Rssi,checked((int)raw.Hits),battery,raw.ToString());
+                        if(PassingReceived!=null) await PassingReceived(passing);
                         await _ubidiumPassings.RequestStream.WriteAsync(new PassingRequest{Ack=new CmdAckPassing{Id=raw.Id}},ct);
                     }
                 }

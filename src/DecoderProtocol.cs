@@ -81,10 +81,10 @@ public static partial class DecoderProtocol
     {
         // Left-pads to six digits and keeps the last six, so "42" becomes "000042" and longer
         // numbers are cut from the left.
-        var short8 = transponder.PadLeft(6, '0')[^6..];
+        var sixDigits = transponder.PadLeft(6, '0')[^6..];
         // Same layout the parser expects, with fixed power 80, hits 12 and battery 0, so the
         // computed sum matches TryParse.
-        var payload = $"STA {short8} {at:HH':'mm}'{at:ss}\"{at.Millisecond:000} 80 12 0 ";
+        var payload = $"STA {sixDigits} {at:HH':'mm}'{at:ss}\"{at.Millisecond:000} 80 12 0 ";
         var sum = payload.Sum(c => (int)c);
         return $"<{payload}{sum:0000}>";
     }
