@@ -269,6 +269,6 @@ internal static class AmmcP3Protocol
 
         // DateTimeOffset supports seven fractional-second digits. Trim only the
         // excess fraction and retain every mandatory UTC/offset designator.
-        return timestamp.Remove(separator + 0x8, digitCount - 7);
+        return timestamp.Remove(separator + 8, digitCount - 7);
     }
 }
