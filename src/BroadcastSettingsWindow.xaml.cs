@@ -34,7 +34,6 @@ public partial class BroadcastSettingsWindow : Window
 
     private void OpenLive_Click(object sender, RoutedEventArgs e)
     {
-        var url = "https://live.example/";
-        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true });
+        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://live.example/") { UseShellExecute = true });
     }
 }

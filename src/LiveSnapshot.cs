@@ -1,4 +1,3 @@
-#pragma warning disable CS8618
 namespace Peldevik.Timing;
 
 /// <summary>

@@ -515,7 +515,7 @@ public partial class MainWindow : Window
         // transponders to 6 digits.
         if (!PrepareAssignments()) return;
         // Capture the live timetable and counting choices before the race starts.
-        SaveCurrentSession();   // Capture the live timetable and counting choices before the race starts.
+        SaveCurrentSession();
         // Session values are used when a session is selected. Otherwise the form values are used.
         var finishMode = _selectedSession?.FinishMode ?? SelectedMode();
         var duration = TimeSpan.FromSeconds(_selectedSession?.DurationSeconds ?? (int)ReadDuration().TotalSeconds);
